@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
+using EnvOptimizer.Core.Security;
 
 namespace EnvOptimizer.Core.Crypto;
 
@@ -7,6 +8,9 @@ public sealed record SignedEnvelope(string KeyId, string Payload, string Signatu
 
 public static class SignedJson
 {
+    /// <summary>The key id leases are signed under.</summary>
+    public const string LeaseSignatureDomain = TrustedKeys.KeyId;
+
     public static SignedEnvelope Sign<T>(T value, RSA privateKey, string keyId)
     {
         // The signature covers these exact serialized bytes, which travel alongside it, so the

@@ -51,7 +51,7 @@ public sealed record LeasePayload(
 /// <summary>
 /// Confirmation is optional and defaults to null.
 /// </summary>
-public sealed record AuthorizeRequest(
+public sealed partial record AuthorizeRequest(
     string FeatureId,
     string Account,
     string DeviceId,

@@ -11,14 +11,14 @@ namespace EnvOptimizer.Core.Models;
 /// <param name="FeatureId">Feature id to run.</param>
 /// <param name="Account">Account making the request.</param>
 /// <param name="DeviceId">Device fingerprint hash.</param>
-/// <param name="ClientNonce">Per-request cryptographically strong random nonce.</param>
-/// <param name="ClientPublicKey">Optional client public key (reserved for future compatibility).</param>
-public sealed record AuthorizeRequest(
-    [property: JsonPropertyName("featureId")] string FeatureId,
-    [property: JsonPropertyName("account")] string Account,
-    [property: JsonPropertyName("deviceId")] string DeviceId,
-    [property: JsonPropertyName("clientNonce")] string ClientNonce,
-    [property: JsonPropertyName("clientPublicKey")] string? ClientPublicKey);
+public sealed partial record AuthorizeRequest
+{
+    /// <summary>Per-request cryptographically strong random nonce.</summary>
+    [JsonPropertyName("clientNonce")] public string ClientNonce { get; init; } = string.Empty;
+
+    /// <summary>Optional client public key (reserved for future compatibility).</summary>
+    [JsonPropertyName("clientPublicKey")] public string? ClientPublicKey { get; init; }
+}
 
 /// <summary>
 /// Server response to authorization: content summary, session token, and download ticket.
