@@ -1,12 +1,10 @@
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using EnvOptimizer.Auth;
 using EnvOptimizer.Catalog;
 using EnvOptimizer.Core;
 using EnvOptimizer.Core.Crypto;
 using EnvOptimizer.Core.Models;
-using EnvOptimizer.Core.Security;
 using EnvOptimizer.Core.Storage;
 
 namespace EnvOptimizer.Tests;
