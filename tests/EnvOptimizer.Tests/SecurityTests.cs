@@ -42,6 +42,9 @@ public class SecurityTests
         Assert.Equal(token, IntegrityToken.Compute([b with { Path = "LIB/core.dll", Sha256 = "CD" }, a,
             new IntegrityFile("integrity.json", "ee", 3)]));
         Assert.NotEqual(token, IntegrityToken.Compute([a, b with { Sha256 = "ce" }]));
+        // Backslash paths sort as their forward-slash form ("lib/…" before "lib1…").
+        var c = new IntegrityFile("lib1.dll", "ef", 4);
+        Assert.Equal(IntegrityToken.Compute([b, c]), IntegrityToken.Compute([b with { Path = "lib\\Core.dll" }, c]));
     }
 
     [Fact]
