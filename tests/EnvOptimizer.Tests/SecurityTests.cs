@@ -20,14 +20,14 @@ public class SecurityTests
         Assert.True(unsigned.Ok);
         Assert.False(unsigned.SignatureOk);
 
-        File.WriteAllText(dir.File(Login.IntegrityFileName), "{");
+        File.WriteAllText(dir.File(IntegrityManifest.IntegrityFileName), "{");
         Assert.StartsWith("invalid json", Assert.Single(IntegrityVerifier.Verify(dir.Path, true).Failures).Reason);
 
         // A manifest present is checked even with allowUnsigned; one signed by another key fails.
         using var key = RsaSecurity.CreateKeyPair();
         var payload = new IntegrityPayload("1.0.0", DateTimeOffset.UtcNow, [], IntegrityToken.Compute([]));
-        File.WriteAllText(dir.File(Login.IntegrityFileName),
-            JsonSerializer.Serialize(SignedJson.Sign(payload, key, Login.IntegrityContext), JsonDefaults.Options));
+        File.WriteAllText(dir.File(IntegrityManifest.IntegrityFileName),
+            JsonSerializer.Serialize(SignedJson.Sign(payload, key, IntegrityManifest.IntegrityContext), JsonDefaults.Options));
         var foreign = IntegrityVerifier.Verify(dir.Path, allowUnsigned: true);
         Assert.False(foreign.Ok || foreign.SignatureOk);
         Assert.StartsWith("signature:", Assert.Single(foreign.Failures).Reason);

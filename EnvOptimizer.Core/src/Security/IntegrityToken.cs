@@ -14,7 +14,7 @@ public static class IntegrityToken
     public static string Compute(IEnumerable<IntegrityFile> files)
     {
         var body = string.Join('\n',
-            files.Where(f => !string.Equals(f.Path, Login.IntegrityFileName, StringComparison.OrdinalIgnoreCase))
+            files.Where(f => !string.Equals(f.Path, IntegrityManifest.IntegrityFileName, StringComparison.OrdinalIgnoreCase))
                  .OrderBy(f => f.Path.Replace('\\', '/'), StringComparer.OrdinalIgnoreCase)
                  .Select(f => $"{f.Path.Replace('\\', '/').ToLowerInvariant()}|{f.Sha256.ToLowerInvariant()}"));
         return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(body))).ToLowerInvariant();

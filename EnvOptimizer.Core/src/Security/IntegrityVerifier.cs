@@ -14,7 +14,7 @@ public static class IntegrityVerifier
     public static IntegrityReport Verify(string baseDir, bool allowUnsigned)
     {
         var failures = new List<IntegrityFailure>();
-        var integrityPath = Path.Combine(baseDir, Login.IntegrityFileName);
+        var integrityPath = Path.Combine(baseDir, IntegrityManifest.IntegrityFileName);
         if (!File.Exists(integrityPath))
         {
             if (allowUnsigned)
@@ -22,7 +22,7 @@ public static class IntegrityVerifier
                 return new IntegrityReport(true, false, string.Empty, string.Empty, failures);
             }
 
-            failures.Add(new IntegrityFailure(Login.IntegrityFileName, "missing"));
+            failures.Add(new IntegrityFailure(IntegrityManifest.IntegrityFileName, "missing"));
             return new IntegrityReport(false, false, string.Empty, string.Empty, failures);
         }
 
@@ -35,7 +35,7 @@ public static class IntegrityVerifier
         }
         catch (Exception ex)
         {
-            failures.Add(new IntegrityFailure(Login.IntegrityFileName, "invalid json: " + ex.Message));
+            failures.Add(new IntegrityFailure(IntegrityManifest.IntegrityFileName, "invalid json: " + ex.Message));
             return new IntegrityReport(false, false, string.Empty, string.Empty, failures);
         }
 
@@ -45,11 +45,11 @@ public static class IntegrityVerifier
             using var publicKey = TrustedKeys.LoadPublicKey();
             // Nothing in the payload is trusted before this check passes; any exception counts as
             // a signature failure.
-            payload = SignedJson.Verify<IntegrityPayload>(envelope, publicKey, Login.IntegrityContext);
+            payload = SignedJson.Verify<IntegrityPayload>(envelope, publicKey, IntegrityManifest.IntegrityContext);
         }
         catch (Exception ex)
         {
-            failures.Add(new IntegrityFailure(Login.IntegrityFileName, "signature: " + ex.Message));
+            failures.Add(new IntegrityFailure(IntegrityManifest.IntegrityFileName, "signature: " + ex.Message));
             return new IntegrityReport(false, false, string.Empty, string.Empty, failures);
         }
 

@@ -1,6 +1,6 @@
 namespace EnvOptimizer.Core.Security;
 
-public static class Login
+public static class IntegrityManifest
 {
     /// <summary>The signed integrity manifest, next to the program's files.</summary>
     public const string IntegrityFileName = "integrity.json";
