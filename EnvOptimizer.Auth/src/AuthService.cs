@@ -53,7 +53,7 @@ public sealed class AuthService : IDisposable
     public DateTimeOffset ServerTime => _client.ServerTime;
 
     /// <summary>
-    /// G-02: Set instance-bound account. All subsequent requests use this account.
+    /// Set instance-bound account. All subsequent requests use this account.
     /// Resets the session so the next request performs a fresh handshake.
     /// </summary>
     public void SetAccount(string? account)
@@ -331,7 +331,7 @@ public sealed class AuthService : IDisposable
     }
 
     /// <summary>
-    /// Validate current lease against current instance account. G-14 enforced in LeaseValidator.
+    /// Validate current lease against current instance account. The account binding is enforced in LeaseValidator.
     /// </summary>
     public LeaseCheck GetLeaseCheck()
     {
@@ -400,7 +400,7 @@ public sealed class AuthService : IDisposable
             new StatusRequest(_account),
             ct).ConfigureAwait(false);
 
-        // G-14 bind: response account MUST match our expected account
+        // Account binding: response account MUST match our expected account
         if (!string.IsNullOrEmpty(response.Account) &&
             !string.Equals(response.Account, _account, StringComparison.Ordinal))
         {

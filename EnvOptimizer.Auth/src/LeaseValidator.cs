@@ -21,7 +21,7 @@ public sealed record LeaseCheck(
 /// Verification order:
 /// 1. Instance account and envelope present.
 /// 2. Signature against the trusted public key.
-/// 3. Instance account binding (G-14).
+/// 3. Instance account binding.
 /// 4. Clock anomaly detection beyond +-5 minutes.
 /// 5. Lease expiry.
 /// 6. Local grace window expiry.
@@ -62,7 +62,7 @@ public sealed class LeaseValidator : IDisposable
             return new LeaseCheck(false, "Lease signature invalid: " + ex.Message, null, DateTimeOffset.MinValue, false);
         }
 
-        // G-14: Hard instance binding - any mismatch is fatal
+        // Hard instance binding - any mismatch is fatal
         if (!string.Equals(lease.Account, expectedAccount, StringComparison.Ordinal))
             return new LeaseCheck(false, "Instance binding mismatch (account changed).", lease, DateTimeOffset.MinValue, false);
 
